@@ -208,8 +208,9 @@ namespace Elsa.Services.PasswordManager
             if (lookup.Status == PasswordAgentProcessIdentityLookupStatus.Found)
             {
                 // A matching start time proves this is the original owner and not a later process
-                // that reused the id.
-                if (lookup.StartTimeUtcTicks == marker.StartTimeUtcTicks)
+                // that reused the id. Within a second matches: Mono works a start time out anew
+                // at each look-up, and two look-ups differ by milliseconds.
+                if (Math.Abs(lookup.StartTimeUtcTicks - marker.StartTimeUtcTicks) < TimeSpan.TicksPerSecond)
                 {
                     return markerPath;
                 }

@@ -1,0 +1,8 @@
+namespace Elsa.PasswordManager.Protocol
+{
+    internal enum PasswordAgentNotificationType
+    {
+        PasswordRequired,
+        ShutdownForUpdate,
+    }
+}

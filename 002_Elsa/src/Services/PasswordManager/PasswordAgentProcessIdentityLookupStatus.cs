@@ -1,0 +1,9 @@
+namespace Elsa.Services.PasswordManager
+{
+    internal enum PasswordAgentProcessIdentityLookupStatus
+    {
+        Found,
+        NotFound,
+        AccessFailed,
+    }
+}
