@@ -51,24 +51,28 @@ namespace Elsa.Services.PasswordManager
 
         private void Serve()
         {
+            NamedPipeServerStream pipe = null;
             while (!_disposed)
             {
                 try
                 {
-                    string text;
-                    using (var pipe = new NamedPipeServerStream(_pipeName, PipeDirection.In))
+                    pipe = pipe ?? CreatePipe();
+                    _pipe = pipe;
+                    if (_disposed)
                     {
-                        _pipe = pipe;
-                        if (_disposed)
-                        {
-                            return;
-                        }
+                        break;
+                    }
 
-                        pipe.WaitForConnection();
-                        using (var reader = new StreamReader(pipe, new UTF8Encoding(false)))
-                        {
-                            text = reader.ReadToEnd();
-                        }
+                    pipe.WaitForConnection();
+                    // The next instance is made before this one closes, so a client that comes
+                    // while this one is read waits for it instead of being lost.
+                    NamedPipeServerStream connected = pipe;
+                    pipe = CreatePipe();
+                    string text;
+                    using (connected)
+                    using (var reader = new StreamReader(connected, new UTF8Encoding(false)))
+                    {
+                        text = reader.ReadToEnd();
                     }
 
                     Dispatch(text);
@@ -77,13 +81,22 @@ namespace Elsa.Services.PasswordManager
                 {
                     if (_disposed)
                     {
-                        return;
+                        break;
                     }
 
                     PasswordAgentLog.Error("Password agent bridge failed to serve the pipe.", ex);
+                    pipe?.Dispose();
+                    pipe = null;
                     Thread.Sleep(1000);
                 }
             }
+
+            pipe?.Dispose();
+        }
+
+        private NamedPipeServerStream CreatePipe()
+        {
+            return new NamedPipeServerStream(_pipeName, PipeDirection.In, 2);
         }
 
         private void Dispatch(string text)
