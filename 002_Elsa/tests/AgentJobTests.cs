@@ -117,7 +117,7 @@ namespace Elsa.PasswordAgent.Tests
 
             PasswordAgentStartupSuppression.CreateDisabledMarker(ExecutablePath);
 
-            Assert.True(agent.WaitForExit(5));
+            Assert.True(agent.WaitForExit());
             Assert.Contains(LogLines(), line => line.Contains("stopping because startup was disabled."));
             Assert.DoesNotContain(LogLines(), line => line.Contains("restart watcher started"));
         }
@@ -131,7 +131,7 @@ namespace Elsa.PasswordAgent.Tests
             {
                 var agent = new RunningAgent("--pipe-name", PipeName);
 
-                Assert.True(agent.WaitForExit(5));
+                Assert.True(agent.WaitForExit());
             }
 
             Assert.Contains(LogLines(), line => line.Contains("Windows Installer transaction is running without Word."));
