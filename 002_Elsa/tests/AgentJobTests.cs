@@ -17,7 +17,7 @@ namespace Elsa.PasswordAgent.Tests
         {
             using (Process agent = StartAgentProcess("--pipe-name", PipeName, "--candidate-prompt"))
             {
-                Assert.True(WaitUntil(() => OtherProcessLogLines("PasswordAgentApplicationContext initialized.").Any()));
+                Assert.True(WaitUntil(() => Initialized() == 1));
 
                 SendShutdown();
 
@@ -53,14 +53,15 @@ namespace Elsa.PasswordAgent.Tests
             var agent = new RunningAgent("--pipe-name", PipeName, "--candidate-prompt");
 
             Send(PipeName, "1\nPasswordRequired\n" + document + "\n");
+            DialogResult confirmedEmpty = DialogResult.None;
             Answer(form =>
             {
-                // An empty box can't be confirmed.
                 ((Button)form.AcceptButton).PerformClick();
-                Assert.True(form.Visible);
+                confirmedEmpty = form.DialogResult;
                 Box(form).Text = "secret";
                 ((Button)form.AcceptButton).PerformClick();
             });
+            Assert.Equal(DialogResult.None, confirmedEmpty);
             Assert.True(WaitUntil(() => LogLines().Any(line => line.Contains("Password saved"))));
             Assert.Equal("secret", StoredPassword(document));
 
@@ -90,36 +91,41 @@ namespace Elsa.PasswordAgent.Tests
         [Fact]
         public void ShutdownForUpdate_StopsOnlyForThisExecutable_AndTheWatcherRestartsAfterTheUpdate()
         {
-            var agent = new RunningAgent("--pipe-name", PipeName);
+            using (Process agent = StartAgentProcess("--pipe-name", PipeName))
+            {
+                Assert.True(WaitUntil(() => Initialized() == 1));
+                Send(PipeName, "1\nShutdownForUpdate\n/opt/other/Elsa.PasswordAgent.exe\n");
+                Send(PipeName, "1\nShutdownForUpdate\nElsa.PasswordAgent.exe\n");
+                Assert.False(agent.WaitForExit(2000));
 
-            Send(PipeName, "1\nShutdownForUpdate\n/opt/other/Elsa.PasswordAgent.exe\n");
-            Send(PipeName, "1\nShutdownForUpdate\nElsa.PasswordAgent.exe\n");
-            Assert.False(agent.WaitForExit(2));
+                // The update takes the marker and then asks the agent to stop.
+                PasswordAgentUpdateMarkerLease lease = PasswordAgentStartupSuppression.TryAcquireUpdateMarker(ExecutablePath);
+                SendShutdown();
+                Assert.True(agent.WaitForExit(15000));
+                Assert.True(WaitUntil(() => OtherProcessLogLines("restart watcher waiting").Any()));
+                Thread.Sleep(2500);
+                Assert.Equal(1, Initialized());
 
-            // The update takes the marker and then asks the agent to stop.
-            PasswordAgentUpdateMarkerLease lease = PasswordAgentStartupSuppression.TryAcquireUpdateMarker(ExecutablePath);
-            SendShutdown();
-            Assert.True(agent.WaitForExit());
-            Assert.True(WaitUntil(() => OtherProcessLogLines("restart watcher waiting").Any()));
-            Thread.Sleep(2500);
-            Assert.Empty(OtherProcessLogLines("initialized."));
-
-            PasswordAgentStartupSuppression.ReleaseUpdateMarker(lease);
-            Assert.True(WaitUntil(() => OtherProcessLogLines("PasswordAgentApplicationContext initialized.").Any()));
-            SendShutdown();
-            Assert.True(WaitUntil(() => OtherProcessLogLines("disposing.").Any()));
+                PasswordAgentStartupSuppression.ReleaseUpdateMarker(lease);
+                Assert.True(WaitUntil(() => Initialized() == 2));
+                SendShutdown();
+                Assert.True(WaitUntil(() => OtherProcessLogLines("disposing.").Length == 2));
+            }
         }
 
         [Fact]
         public void Disabled_StopsTheRunningAgentWithoutAWatcher()
         {
-            var agent = new RunningAgent("--pipe-name", PipeName);
+            using (Process agent = StartAgentProcess("--pipe-name", PipeName))
+            {
+                Assert.True(WaitUntil(() => Initialized() == 1));
 
-            PasswordAgentStartupSuppression.CreateDisabledMarker(ExecutablePath);
+                PasswordAgentStartupSuppression.CreateDisabledMarker(ExecutablePath);
 
-            Assert.True(agent.WaitForExit());
-            Assert.Contains(LogLines(), line => line.Contains("stopping because startup was disabled."));
-            Assert.DoesNotContain(LogLines(), line => line.Contains("restart watcher started"));
+                Assert.True(agent.WaitForExit(15000));
+                Assert.Single(OtherProcessLogLines("stopping because startup was disabled."));
+                Assert.Empty(OtherProcessLogLines("restart watcher started"));
+            }
         }
 
         [Fact]
@@ -135,7 +141,7 @@ namespace Elsa.PasswordAgent.Tests
             }
 
             Assert.Contains(LogLines(), line => line.Contains("Windows Installer transaction is running without Word."));
-            Assert.True(WaitUntil(() => OtherProcessLogLines("PasswordAgentApplicationContext initialized.").Any()));
+            Assert.True(WaitUntil(() => Initialized() == 1));
             SendShutdown();
             Assert.True(WaitUntil(() => OtherProcessLogLines("disposing.").Any()));
         }
@@ -145,6 +151,11 @@ namespace Elsa.PasswordAgent.Tests
             Assert.True(WaitUntil(() => Application.OpenForms.Count == 1));
             Form form = Application.OpenForms[0];
             form.Invoke(new Action(() => answer(form)));
+        }
+
+        private static int Initialized()
+        {
+            return OtherProcessLogLines("PasswordAgentApplicationContext initialized.").Length;
         }
 
         private static TextBox Box(Form form)

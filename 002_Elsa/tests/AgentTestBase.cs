@@ -103,9 +103,10 @@ namespace Elsa.PasswordAgent.Tests
         }
 
         /// <summary>
-        /// Runs the program's application context on the UI thread, as Program does. Under Mono a
-        /// second thread's message loop in one process missed its timer ticks and quit message
-        /// (seen here), so every test's context runs on one thread, one after another.
+        /// Runs the program's application context in this process, as Program does, for the jobs
+        /// that a test must reach into: the prompt, and the installer mutex that Mono shows only
+        /// inside its own process. Under Mono a second thread's message loop in one process missed
+        /// its timer ticks and quit message (seen here), so these run on one thread, in turn.
         /// </summary>
         protected sealed class RunningAgent
         {
