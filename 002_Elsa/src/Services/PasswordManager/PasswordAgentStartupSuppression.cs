@@ -297,11 +297,11 @@ namespace Elsa.Services.PasswordManager
                     }
                     catch
                     {
-                        stream.Dispose();
                         // A half-written marker would block later acquires for the whole safety
-                        // window, so it is removed. The content check means only the exact bytes
-                        // written here are deleted.
-                        TryDeleteMarker(markerPath, marker.SerializedValue);
+                        // window, so it is removed. It is deleted while this handle is still open,
+                        // so the file at this path is the one created here, whatever it holds.
+                        TryDeleteFile(markerPath);
+                        stream.Dispose();
                         throw;
                     }
                 }
@@ -668,8 +668,9 @@ namespace Elsa.Services.PasswordManager
                 return;
             }
 
-            // The lease's own handle is closed before reopening with delete-only sharing.
-            // Otherwise the reopen would conflict with this lease's own write handle.
+            // The lease's own handle is closed before reopening with read and delete sharing,
+            // which still shuts out any writer. Otherwise the reopen would conflict with this
+            // lease's own write handle. Sharing read lets a concurrent suppression check go on.
             stream.Dispose();
             try
             {
@@ -677,7 +678,7 @@ namespace Elsa.Services.PasswordManager
                     MarkerPath,
                     FileMode.Open,
                     FileAccess.Read,
-                    FileShare.Delete))
+                    FileShare.Read | FileShare.Delete))
                 using (var reader = new StreamReader(
                     checkStream,
                     Encoding.ASCII,
