@@ -583,12 +583,9 @@ namespace Elsa.Services.PasswordManager
             {
                 using (Process process = Process.GetCurrentProcess())
                 {
-                    int processId = process.Id;
-                    DateTime startTimeUtc = process.StartTime;
-                    startTimeUtc = startTimeUtc.ToUniversalTime();
                     return new PasswordAgentProcessIdentity(
-                        processId,
-                        startTimeUtc.Ticks);
+                        process.Id,
+                        process.StartTime.ToUniversalTime().Ticks);
                 }
             }
 
@@ -605,10 +602,8 @@ namespace Elsa.Services.PasswordManager
                             return PasswordAgentProcessIdentityLookup.NotFound();
                         }
 
-                        DateTime startTimeUtc = process.StartTime;
-                        startTimeUtc = startTimeUtc.ToUniversalTime();
                         return PasswordAgentProcessIdentityLookup.Found(
-                            startTimeUtc.Ticks);
+                            process.StartTime.ToUniversalTime().Ticks);
                     }
                 }
                 catch (ArgumentException)
