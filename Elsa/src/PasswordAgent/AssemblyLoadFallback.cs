@@ -36,15 +36,15 @@ namespace Elsa.PasswordAgent
             try
             {
                 t_resolving = true;
-                string simple = new AssemblyName(args.Name).Name;
-                if (string.IsNullOrEmpty(simple))
+                string simpleName = new AssemblyName(args.Name).Name;
+                if (string.IsNullOrEmpty(simpleName))
                 {
                     return null;
                 }
 
                 // Satellite resource assemblies are left to the normal probing fallback. Resolving
                 // them here would load the wrong file.
-                if (simple.EndsWith(".resources", StringComparison.OrdinalIgnoreCase))
+                if (simpleName.EndsWith(".resources", StringComparison.OrdinalIgnoreCase))
                 {
                     return null;
                 }
@@ -52,7 +52,7 @@ namespace Elsa.PasswordAgent
                 string baseDir = AppDomain.CurrentDomain.BaseDirectory;
                 // The match is by simple name only, so any version found in the base directory is
                 // accepted. That is why the load is logged as a warning.
-                string candidate = Path.Combine(baseDir, simple + ".dll");
+                string candidate = Path.Combine(baseDir, simpleName + ".dll");
                 if (!File.Exists(candidate))
                 {
                     return null;
